@@ -88,7 +88,16 @@ namespace CalibrationCommon
 
             // ThermocoupleOffset is added to both readings, so the sanity check and pass check use
             // the same adjusted scale.
-            currentTemperature = mDUT.GetOneBuffer(mCjcCalParams.Channels[0], mCjcCalParams.GainValue, mCjcCalParams.SampleRate, mCjcCalParams.SamplesToAverage, 2000).GetDataAsTemperatureDouble(cle, TemperatureUnit.Celsius).Average() + mCjcCalParams.ThermocoupleOffset;
+            OlBuffer buffer = mDUT.GetOneBuffer(mCjcCalParams.Channels[0], mCjcCalParams.GainValue, mCjcCalParams.SampleRate, mCjcCalParams.SamplesToAverage, 2000);
+            if (buffer == null)
+            {
+                tempString += "failed with null OlBuffer error";
+                rtnResult = new CalResultInfo(mCjcCalParams.Channels[0], tempString, CalResult.Fail, 0, 0, mCjcCalParams.TargetValue);
+                OnCalComplete(new CalResultEventArgs(rtnResult));
+                return rtnResult;
+            }
+
+            currentTemperature = buffer.GetDataAsTemperatureDouble(cle, TemperatureUnit.Celsius).Average() + mCjcCalParams.ThermocoupleOffset;
 
             //'Compare the calCJC to the target
             if (mCjcCalParams.DoSanityCheck && !Utilities.InRange(currentTemperature, (mCjcCalParams.TargetValue - mCjcCalParams.SanityCheckLimit), (mCjcCalParams.TargetValue + mCjcCalParams.SanityCheckLimit)))
@@ -104,7 +113,16 @@ namespace CalibrationCommon
             mDUT.WriteCalPot(controller, pot, Utilities.WIPER_ARM, potVal);
 
             //'do the check
-            double checkTemperature = mDUT.GetOneBuffer(mCjcCalParams.Channels[0], mCjcCalParams.GainValue, mCjcCalParams.SampleRate, mCjcCalParams.SamplesToAverage).GetDataAsTemperatureDouble(cle, TemperatureUnit.Celsius).Average() + mCjcCalParams.ThermocoupleOffset;
+            OlBuffer checkBuffer = mDUT.GetOneBuffer(mCjcCalParams.Channels[0], mCjcCalParams.GainValue, mCjcCalParams.SampleRate, mCjcCalParams.SamplesToAverage);
+            if (checkBuffer == null)
+            {
+                tempString += "failed with null OlBuffer error";
+                rtnResult = new CalResultInfo(mCjcCalParams.Channels[0], tempString, CalResult.Fail, currentTemperature, 0, mCjcCalParams.TargetValue);
+                OnCalComplete(new CalResultEventArgs(rtnResult));
+                return rtnResult;
+            }
+
+            double checkTemperature = checkBuffer.GetDataAsTemperatureDouble(cle, TemperatureUnit.Celsius).Average() + mCjcCalParams.ThermocoupleOffset;
             double error = checkTemperature - mCjcCalParams.TargetValue;
 
             if (!Utilities.InRange(checkTemperature, mCjcCalParams.TargetValue - mCjcCalParams.CalCheckLimit, mCjcCalParams.TargetValue + mCjcCalParams.CalCheckLimit))

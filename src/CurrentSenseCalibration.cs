@@ -51,11 +51,12 @@ namespace CalibrationCommon
             else
             {
                 double desiredResistance = 0;
-                // The description string is shared across the loop, so each channel's text is
-                // appended after the previous channel's.
+                // Each channel's text is appended to the title alone.
+                string title = descr;
                 for (int j = 0; j < mCalParams.Channels.Count; ++j)
                 {
                     int chan = mCalParams.Channels[j];
+                    descr = title;
 
                     // The requested current is written and then read back, and the read-back value
                     // is the one used in every resistance calculation below.
@@ -77,8 +78,17 @@ namespace CalibrationCommon
 
                     // Only this first read passes 3000 as an extra argument; the verify read below
                     // leaves it out.
-                    double bufferAvg = mDUT.GetOneBuffer(chan, mCalParams.GainValue, mCalParams.SampleRate,
-                        mCalParams.SamplesToAverage, 3000).GetDataAsVolts().Average();
+                    OpenLayers.Base.OlBuffer buffer = mDUT.GetOneBuffer(chan, mCalParams.GainValue, mCalParams.SampleRate,
+                        mCalParams.SamplesToAverage, 3000);
+                    if (buffer == null)
+                    {
+                        descr += "failed with null OlBuffer error";
+                        CalResultInfo calResultInfo = new CalResultInfo(chan, descr, CalResult.Fail, 0, 0, mCalParams.TargetValue);
+                        OnCalComplete(new CalResultEventArgs(calResultInfo));
+                        return calResultInfo;
+                    }
+
+                    double bufferAvg = buffer.GetDataAsVolts().Average();
 
                     // Scales the averaged volts by target over current, times 1000. For example,
                     // with target 100, current 0.5 and an average of 0.000505 V the result is 101.
@@ -103,8 +113,17 @@ namespace CalibrationCommon
                     // The trim is applied with uint.MaxValue and then measured again, so the check
                     // below sees the corrected hardware.
                     mDUT.WriteCalPot(chan, CURRENT_SENSE_POT, uint.MaxValue, deltaResistance);
-                    double verifyAvg = mDUT.GetOneBuffer(chan, mCalParams.GainValue, mCalParams.SampleRate,
-                        mCalParams.SamplesToAverage).GetDataAsVolts().Average();
+                    OpenLayers.Base.OlBuffer verifyBuffer = mDUT.GetOneBuffer(chan, mCalParams.GainValue, mCalParams.SampleRate,
+                        mCalParams.SamplesToAverage);
+                    if (verifyBuffer == null)
+                    {
+                        descr += "failed with null OlBuffer error";
+                        CalResultInfo calResultInfo = new CalResultInfo(chan, descr, CalResult.Fail, measuredResistance, 0, mCalParams.TargetValue);
+                        OnCalComplete(new CalResultEventArgs(calResultInfo));
+                        return calResultInfo;
+                    }
+
+                    double verifyAvg = verifyBuffer.GetDataAsVolts().Average();
 
                     double verifyResitance = verifyAvg * desiredResistance / currentSourceVal * 1000;
                     double diffResistance = verifyResitance - desiredResistance;

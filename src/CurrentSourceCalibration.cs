@@ -71,9 +71,11 @@ namespace CalibrationCommon
             // infinite.
             float knownResistorvalue = mInstrControl.ResistorValue;
 
+            string titleString = tempString;
             for (int inChan = 0; inChan < mCalParams.Channels.Count; inChan++)
             {
                 int channel = mCalParams.Channels[inChan];
+                tempString = titleString;
 
                 // setup the channel for current source
                 SupportedChannelInfo sci = mDUT.AinSS.SupportedChannels.GetChannelInfo(SubsystemType.OL_SS_ANALOG_INPUT, channel);
@@ -93,11 +95,19 @@ namespace CalibrationCommon
 
                 //  These must be done AFTER we setup the current source above, which sets up the current source values
                 double requestCurrentValue = sci.ExcitationCurrentValue;
-                double readAverage = mDUT.GetOneBuffer(channel, mCalParams.GainValue, mCalParams.SampleRate, mCalParams.SamplesToAverage, 2000).GetDataAsVolts().Average();
-                // The measured average is divided by the known resistance and multiplied by the
-                // requested current. For example 0.425 read across 1000 at 425uA gives 0.000425 *
-                // 0.000425.
-                csCalculated = readAverage / knownResistorvalue * requestCurrentValue;
+                OlBuffer readBuffer = mDUT.GetOneBuffer(channel, mCalParams.GainValue, mCalParams.SampleRate, mCalParams.SamplesToAverage, 2000);
+                if (readBuffer == null)
+                {
+                    tempString += "failed with null OlBuffer error";
+                    rtnResult = new CalResultInfo(channel, tempString, CalResult.Fail, 0, 0, mCalParams.TargetValue);
+                    OnCalComplete(new CalResultEventArgs(rtnResult));
+                    return rtnResult;
+                }
+
+                double readAverage = readBuffer.GetDataAsVolts().Average();
+                // The measured average is divided by the known resistance to give the current. For
+                // example 0.425 read across 1000 gives 0.000425.
+                csCalculated = readAverage / knownResistorvalue;
 
                 // The sanity and check limits are absolute amounts around the requested current,
                 // in the same units as csCalculated.
@@ -115,8 +125,17 @@ namespace CalibrationCommon
                 mDUT.WriteCalPot(channel, pot, Utilities.WIPER_ARM, potVal);
 
                 // do the check
-                double checkAverage = mDUT.GetOneBuffer(channel, mCalParams.GainValue, mCalParams.SampleRate, mCalParams.SamplesToAverage).GetDataAsVolts().Average();
-                double checkCurrentValue = checkAverage / knownResistorvalue * requestCurrentValue;
+                OlBuffer checkBuffer = mDUT.GetOneBuffer(channel, mCalParams.GainValue, mCalParams.SampleRate, mCalParams.SamplesToAverage);
+                if (checkBuffer == null)
+                {
+                    tempString += "failed with null OlBuffer error";
+                    rtnResult = new CalResultInfo(channel, tempString, CalResult.Fail, csCalculated, 0, mCalParams.TargetValue);
+                    OnCalComplete(new CalResultEventArgs(rtnResult));
+                    return rtnResult;
+                }
+
+                double checkAverage = checkBuffer.GetDataAsVolts().Average();
+                double checkCurrentValue = checkAverage / knownResistorvalue;
                 // Reported error is scaled by 1e6 and labelled with mCalParams.Unit.
                 double error = (checkCurrentValue - requestCurrentValue) * 1000000;
 

@@ -152,6 +152,10 @@ namespace CalibrationCommon
             if (msWait != 0)
                 Thread.Sleep(msWait);
 
+            // A signal left from an earlier acquisition, such as a buffer done after its wait timed
+            // out, is cleared so the wait below sees only this one.
+            mBufferDoneEvent.Reset();
+            mUnexpectedStopEvent.Reset();
             mAinSS.Start();
 
             int eventId = WaitHandle.WaitAny(mThreadEvents, 5000);

@@ -93,9 +93,11 @@ namespace CalibrationCommon
             }
 
             //  Phase 2: Main body
+            string titleString = tempString;
             for (int inChan = 0; inChan < mCalParams.Channels.Count; inChan++)
             {
                 int channel = mCalParams.Channels[inChan];
+                tempString = titleString;
                 // The channel is forced to voltage input with termination on before any
                 // measurement, since a previous routine may have left it configured for another
                 // sensor type.
@@ -159,7 +161,16 @@ namespace CalibrationCommon
                 // stored user value untouched.
                 mDUT.WriteCalPot(channel, pot, Utilities.WIPER_ARM, calculated);
 
-                double checkAverage = mDUT.GetOneBuffer(channel, mCalParams.GainValue, mCalParams.SampleRate, mCalParams.SamplesToAverage).GetDataAsVolts().Average();
+                OlBuffer checkBuffer = mDUT.GetOneBuffer(channel, mCalParams.GainValue, mCalParams.SampleRate, mCalParams.SamplesToAverage);
+                if (checkBuffer == null)
+                {
+                    tempString += "failed with null OlBuffer error";
+                    rtnResult = new CalResultInfo(channel, tempString, CalResult.Fail, average, 0, target);
+                    OnCalComplete(new CalResultEventArgs(rtnResult));
+                    return rtnResult;
+                }
+
+                double checkAverage = checkBuffer.GetDataAsVolts().Average();
 
                 // Error is scaled by 1e6 and reported in micro units, for example 0.000012 V off
                 // shows as 12.

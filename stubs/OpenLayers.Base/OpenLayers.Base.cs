@@ -155,8 +155,8 @@ namespace OpenLayers.Base
     public class AnalogInputSubsystem : IDisposable
     {
         /// <summary>
-        /// The bench: the value each channel reads, in the unit of the channel's mode. A channel
-        /// with no value is not wired, and Start raises DriverRunTimeErrorEvent for it.
+        /// The bench: the value each channel reads, in volts (degrees on a thermocouple channel). A
+        /// channel with no value is not wired, and Start raises DriverRunTimeErrorEvent for it.
         /// </summary>
         public static readonly Dictionary<int, double> ChannelReadings = new Dictionary<int, double>();
 

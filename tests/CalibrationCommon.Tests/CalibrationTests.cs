@@ -106,7 +106,7 @@ namespace CalibrationCommon.Tests
                 TargetCurrentSource = source, TargetValue = (float)current, CalCheckLimit = (float)(current * 0.02), Channels = new List<int> { 1 },
             };
             mInstrument.ResistorValue = 1000;
-            AnalogInputSubsystem.ChannelReadings[1] = 1010;
+            AnalogInputSubsystem.ChannelReadings[1] = current * 1010;
             var routine = new CurrentSourceCalibration(calParams, mInstrument);
 
             var (returned, raised) = Run(routine);
@@ -186,6 +186,47 @@ namespace CalibrationCommon.Tests
             Assert.Equal(7, ReadPot(0, 9, User));
         }
         #endregion CJC
+
+        #region Failed Acquisition
+        /// <summary>
+        /// An acquisition that fails, on the first read or on the check read, ends the routine with
+        /// one reported failure and leaves the user register alone.
+        /// </summary>
+        [Theory]
+        [InlineData("Voltage", 0u, true)]
+        [InlineData("CurrentSense", 6u, false)]
+        [InlineData("CurrentSense", 6u, true)]
+        [InlineData("CurrentSource", 7u, false)]
+        [InlineData("CurrentSource", 7u, true)]
+        [InlineData("Cjc", 9u, false)]
+        [InlineData("Cjc", 9u, true)]
+        public void FailedAcquisitionIsReportedAsAFailure(string routine, uint pot, bool checkRead)
+        {
+            var calParams = new TestParams { TargetValue = 1.0F, CurrentSourceValue = 0.5F };
+            mInstrument.ResistorValue = 1000;
+            if (checkRead)
+            {
+                // The channel comes unwired once its first buffer is done.
+                AnalogInputSubsystem.ChannelReadings[0] = 1.0;
+                DUT.Instance.AinSS.BufferDoneEvent += (sender, e) => AnalogInputSubsystem.ChannelReadings.Remove(0);
+            }
+            WritePot(0, pot, User, 7);
+            CalProcBase calibration = routine switch
+            {
+                "Voltage" => new VoltageCalibration(calParams, mInstrument),
+                "CurrentSense" => new CurrentSenseCalibration(calParams, mInstrument),
+                "CurrentSource" => new CurrentSourceCalibration(calParams, mInstrument),
+                _ => new CjcCalibration(calParams, mInstrument),
+            };
+
+            var (returned, raised) = Run(calibration);
+
+            Assert.Same(Assert.Single(raised), returned);
+            Assert.Equal(CalResult.Fail, returned.Result);
+            Assert.Contains("null OlBuffer", returned.Description);
+            Assert.Equal(7, ReadPot(0, pot, User));
+        }
+        #endregion Failed Acquisition
 
         #region Reset To Factory
         [Fact]

@@ -25,6 +25,13 @@ namespace CalibrationCommon.Tests
         public void GetOneBufferReturnsNullOnFailureEvent()
         {
             Assert.Null(DUT.Instance.GetOneBuffer(5, 1, 1000, 4));
+
+            // A buffer done that the board raises after its caller stopped waiting is not taken
+            // for the next acquisition's.
+            AnalogInputSubsystem.ChannelReadings[3] = 1.25;
+            DUT.Instance.GetOneBuffer(3, 1, 1000, 4);
+            DUT.Instance.AinSS.Start();
+            Assert.Null(DUT.Instance.GetOneBuffer(5, 1, 1000, 4));
         }
     }
 }
