@@ -72,7 +72,7 @@ namespace CalibrationCommon
 
                     // Writing zero before measuring makes the first reading reflect the circuit
                     // without any trim.
-                    mDUT.WriteCalPot(chan, CURRENT_SENSE_POT, uint.MaxValue, 0);
+                    mDUT.WriteCalPot(chan, CURRENT_SENSE_POT, Utilities.WIPER_ARM, 0);
 
                     desiredResistance = mCalParams.TargetValue;
 
@@ -110,9 +110,9 @@ namespace CalibrationCommon
                     // determine how much data would be moved from the target
                     float deltaResistance = (float)(measuredResistance - desiredResistance);
 
-                    // The trim is applied with uint.MaxValue and then measured again, so the check
-                    // below sees the corrected hardware.
-                    mDUT.WriteCalPot(chan, CURRENT_SENSE_POT, uint.MaxValue, deltaResistance);
+                    // The trim is applied to the wiper and then measured again, so the check below
+                    // sees the corrected hardware.
+                    mDUT.WriteCalPot(chan, CURRENT_SENSE_POT, Utilities.WIPER_ARM, deltaResistance);
                     OpenLayers.Base.OlBuffer verifyBuffer = mDUT.GetOneBuffer(chan, mCalParams.GainValue, mCalParams.SampleRate,
                         mCalParams.SamplesToAverage);
                     if (verifyBuffer == null)
@@ -142,9 +142,9 @@ namespace CalibrationCommon
                         return calResultInfo;
                     }
 
-                    // The same offset is written again with 0 only after verification passes, so a
-                    // failing channel never gets this second write.
-                    mDUT.WriteCalPot(chan, CURRENT_SENSE_POT, 0, deltaResistance);
+                    // The same offset is written to the user register only after verification
+                    // passes, so a failing channel never gets this second write.
+                    mDUT.WriteCalPot(chan, CURRENT_SENSE_POT, Utilities.USER_CAL_REG, deltaResistance);
                     descr += "passed with error " + diffResistance.ToString("#0.000 ") + mCalParams.Unit;
 
 
@@ -160,8 +160,8 @@ namespace CalibrationCommon
 
 
         /// <summary>
-        /// Reads each channel's value with 1 and writes it back through both the uint.MaxValue and
-        /// 0 paths, in the same order Calibrate uses.
+        /// Reads each channel's factory register and writes the value to the wiper and then the
+        /// user register, in the same order Calibrate uses.
         /// </summary>
         public override void ResetToFactory()
         {
@@ -170,9 +170,9 @@ namespace CalibrationCommon
             for (int j = 0; j < mCalParams.Channels.Count; ++j)
             {
                 int chan = mCalParams.Channels[j];
-                float originalValue = mDUT.ReadCalPot(chan, currentSensePot, 1);
-                mDUT.WriteCalPot(chan, currentSensePot, uint.MaxValue, originalValue);
-                mDUT.WriteCalPot(chan, currentSensePot, 0, originalValue);
+                float originalValue = mDUT.ReadCalPot(chan, currentSensePot, Utilities.FACTORY_CAL_REG);
+                mDUT.WriteCalPot(chan, currentSensePot, Utilities.WIPER_ARM, originalValue);
+                mDUT.WriteCalPot(chan, currentSensePot, Utilities.USER_CAL_REG, originalValue);
             }
         }
 
