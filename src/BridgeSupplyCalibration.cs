@@ -60,8 +60,8 @@ namespace CalibrationCommon
             {
                 // The correction is target minus reading, for example 5.000 - 4.990 = 0.010,
                 // written to the user register and then to the wiper.
-                mDUT.WriteCalPot(controller, pot, Utilities.USER_CAL_REG, (float)(mBridgeSupplyCalParams.TargetValue - readValue));
-                mDUT.WriteCalPot(controller, pot, Utilities.WIPER_ARM, (float)(mBridgeSupplyCalParams.TargetValue - readValue));
+                mDUT.WriteCalPot(controller, pot, Utilities.USER_CAL_REG, mBridgeSupplyCalParams.TargetValue - readValue);
+                mDUT.WriteCalPot(controller, pot, Utilities.WIPER_ARM, mBridgeSupplyCalParams.TargetValue - readValue);
             }
 
             tempString += "completed\n";

@@ -14,9 +14,9 @@ namespace CalibrationCommon
             get { return mCalResultInfo; }
         }
 
-        public CalResultEventArgs(CalResultInfo tri)
+        public CalResultEventArgs(CalResultInfo calResultInfo)
         {
-            mCalResultInfo = tri;
+            mCalResultInfo = calResultInfo;
         }
     }
 

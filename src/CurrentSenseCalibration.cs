@@ -6,7 +6,7 @@ namespace CalibrationCommon
     /// Calibrates the current-sense path of each listed channel by trimming pot 6, stopping at the
     /// first channel that fails its sanity or verify check.
     /// </summary>
-    public class CurrentSenseCalibration : CalibrationCommon.CalProcBase
+    public class CurrentSenseCalibration : CalProcBase
     {
         private const uint CURRENT_SENSE_POT = 6;
 
@@ -22,7 +22,7 @@ namespace CalibrationCommon
 
         public override CalResultInfo Calibrate()
         {
-            CalResultInfo finalTri = null;
+            CalResultInfo rtnResult = null;
             string descr = "Current Sense Calibration ";
 
             // Test mode touches no hardware: it waits two seconds and reports a canned result for
@@ -30,23 +30,23 @@ namespace CalibrationCommon
             if (mCalParams.TestMode)
             {
                 System.Threading.Thread.Sleep(2000);
-                CalResultInfo tempTri = null;
+                CalResultInfo testResult = null;
 
                 if (mCalParams.TestModeResult == CalResult.Fail)
                 {
                     descr += "failed with error = 5" + mCalParams.Unit;
-                    tempTri = new CalResultInfo(mCalParams.Channels[0], descr, CalResult.Fail,
+                    testResult = new CalResultInfo(mCalParams.Channels[0], descr, CalResult.Fail,
                         mCalParams.TargetValue - 0.3, mCalParams.TargetValue - 0.8, mCalParams.TargetValue);
                 }
                 else
                 {
                     descr += "passed with error = .25" + mCalParams.Unit;
-                    tempTri = new CalResultInfo(mCalParams.Channels[0], descr, CalResult.Pass,
+                    testResult = new CalResultInfo(mCalParams.Channels[0], descr, CalResult.Pass,
                         mCalParams.TargetValue - 0.3, mCalParams.TargetValue - 0.01, mCalParams.TargetValue);
                 }
 
-                OnCalComplete(new CalResultEventArgs(tempTri));
-                return tempTri;
+                OnCalComplete(new CalResultEventArgs(testResult));
+                return testResult;
             }
             else
             {
@@ -64,7 +64,7 @@ namespace CalibrationCommon
                     float currentSourceVal = mInstrControl.CurrentSourceValue;
 
                     // init the pot to effect zero offset
-                    OpenLayers.Base.SupportedChannelInfo sci = mDUT.AinSS.SupportedChannels.GetChannelInfo(OpenLayers.Base.SubsystemType.AnalogInput, mCalParams.Channels[j]); ;
+                    OpenLayers.Base.SupportedChannelInfo sci = mDUT.AinSS.SupportedChannels.GetChannelInfo(OpenLayers.Base.SubsystemType.AnalogInput, mCalParams.Channels[j]);
                     sci.MultiSensorType = OpenLayers.Base.IOType.CurrentExcit;
                     sci.InputTerminationEnabled = true;
 
@@ -125,18 +125,18 @@ namespace CalibrationCommon
 
                     double verifyAvg = verifyBuffer.GetDataAsVolts().Average();
 
-                    double verifyResitance = verifyAvg * desiredResistance / currentSourceVal * 1000;
-                    double diffResistance = verifyResitance - desiredResistance;
+                    double verifyResistance = verifyAvg * desiredResistance / currentSourceVal * 1000;
+                    double diffResistance = verifyResistance - desiredResistance;
 
                     // The verify tolerance is CalCheckLimit, which is separate from and usually
                     // tighter than SanityCheckLimit.
-                    if (!Utilities.InRange(verifyResitance, desiredResistance - mCalParams.CalCheckLimit,
+                    if (!Utilities.InRange(verifyResistance, desiredResistance - mCalParams.CalCheckLimit,
                         desiredResistance + mCalParams.CalCheckLimit))
                     {
                         descr += "failed with error " + diffResistance.ToString("#0.000 ") + mCalParams.Unit;
 
                         CalResultInfo calResultInfo = new CalResultInfo(chan, descr, CalResult.Fail, measuredResistance,
-                            verifyResitance, mCalParams.TargetValue);
+                            verifyResistance, mCalParams.TargetValue);
                         OnCalComplete(new CalResultEventArgs(calResultInfo));
 
                         return calResultInfo;
@@ -148,14 +148,14 @@ namespace CalibrationCommon
                     descr += "passed with error " + diffResistance.ToString("#0.000 ") + mCalParams.Unit;
 
 
-                    finalTri = new CalResultInfo(chan, descr, CalResult.Pass, measuredResistance, verifyResitance,
+                    rtnResult = new CalResultInfo(chan, descr, CalResult.Pass, measuredResistance, verifyResistance,
                         mCalParams.TargetValue);
-                    OnCalComplete(new CalResultEventArgs(finalTri));
+                    OnCalComplete(new CalResultEventArgs(rtnResult));
                 }
             }
 
             // Returns the last passing channel's result, or null when Channels is empty.
-            return finalTri;
+            return rtnResult;
         }
 
 

@@ -66,10 +66,10 @@ namespace CalibrationCommon
             }
 
             // Non-Test Mode
-            double csCalculated = 0.0f;
+            double csCalculated = 0.0;
             // Read once and used for every channel; a value of zero makes every computed current
             // infinite.
-            float knownResistorvalue = mInstrControl.ResistorValue;
+            float knownResistorValue = mInstrControl.ResistorValue;
 
             string titleString = tempString;
             for (int inChan = 0; inChan < mCalParams.Channels.Count; inChan++)
@@ -107,7 +107,7 @@ namespace CalibrationCommon
                 double readAverage = readBuffer.GetDataAsVolts().Average();
                 // The measured average is divided by the known resistance to give the current. For
                 // example 0.425 read across 1000 gives 0.000425.
-                csCalculated = readAverage / knownResistorvalue;
+                csCalculated = readAverage / knownResistorValue;
 
                 // The sanity and check limits are absolute amounts around the requested current,
                 // in the same units as csCalculated.
@@ -135,7 +135,7 @@ namespace CalibrationCommon
                 }
 
                 double checkAverage = checkBuffer.GetDataAsVolts().Average();
-                double checkCurrentValue = checkAverage / knownResistorvalue;
+                double checkCurrentValue = checkAverage / knownResistorValue;
                 // Reported error is scaled by 1e6 and labelled with mCalParams.Unit.
                 double error = (checkCurrentValue - requestCurrentValue) * 1000000;
 

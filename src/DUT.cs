@@ -15,7 +15,7 @@ namespace CalibrationCommon
         const int UnexpectedStopId = 1;
         const int EEPROM_CJC_POT_OFFSET_32 = 0x780;
 
-        OpenLayers.Base.Device mDevice;
+        Device mDevice;
         AnalogInputSubsystem mAinSS;
         AutoResetEvent mBufferDoneEvent;
         AutoResetEvent mUnexpectedStopEvent;
@@ -176,7 +176,7 @@ namespace CalibrationCommon
             mDevice.DiagWriteCalPot((uint)ChipNum, PotNum, RegNum, dataToWrite);
             // 100 ms is allowed for the write to complete; the read-back result that follows is
             // discarded.
-            System.Threading.Thread.Sleep(100);
+            Thread.Sleep(100);
             ReadCalPot(ChipNum, PotNum, RegNum);
         }
 
@@ -211,7 +211,7 @@ namespace CalibrationCommon
             // set the event
             mBufferDoneEvent.Set();
         }
-        #endregion OleEvent Handlers
+        #endregion OlEvent Handlers
 
 
         #region Singleton Impl
